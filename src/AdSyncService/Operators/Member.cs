@@ -104,7 +104,7 @@ namespace AdSyncService.Operators
             const int AccountDisabled = 0x2;
             // Bit 0x2 of userAccountControl marks a disabled account; for example 514 (0x202)
             // gives disabled and 512 (0x200) gives enabled.
-            return (((int)result.Properties["userAccountControl"][0] & AccountDisabled) != AccountDisabled);
+            return ((Convert.ToInt32(result.Properties["userAccountControl"][0]) & AccountDisabled) != AccountDisabled);
         }
 
         public override string ToString()

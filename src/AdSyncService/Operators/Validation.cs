@@ -1,0 +1,13 @@
+namespace AdSyncService.Operators
+{
+    /// <summary>
+    /// What ValidateAsOperator did with a member.
+    /// </summary>
+    public enum Validation
+    {
+        None,
+        Incomplete,
+        Added,
+        Modified
+    }
+}
