@@ -278,42 +278,32 @@ namespace Gurock.SmartInspect
 
         public void EnterMethod(string methodName)
         {
-            EnterMethod(Level.Message, methodName);
+            Log(Level.Message, "Enter: " + methodName);
         }
 
         public void EnterMethod(object instance, string methodName)
         {
-            EnterMethod(Level.Message, MethodName(instance, methodName));
+            EnterMethod(Level.Message, instance, methodName);
         }
 
         public void EnterMethod(Level level, object instance, string methodName)
         {
-            EnterMethod(level, MethodName(instance, methodName));
-        }
-
-        private void EnterMethod(Level level, string methodName)
-        {
-            Log(level, "Enter: " + methodName);
+            Log(level, "Enter: " + MethodName(instance, methodName));
         }
 
         public void LeaveMethod(string methodName)
         {
-            LeaveMethod(Level.Message, methodName);
+            Log(Level.Message, "Leave: " + methodName);
         }
 
         public void LeaveMethod(object instance, string methodName)
         {
-            LeaveMethod(Level.Message, MethodName(instance, methodName));
+            LeaveMethod(Level.Message, instance, methodName);
         }
 
         public void LeaveMethod(Level level, object instance, string methodName)
         {
-            LeaveMethod(level, MethodName(instance, methodName));
-        }
-
-        private void LeaveMethod(Level level, string methodName)
-        {
-            Log(level, "Leave: " + methodName);
+            Log(level, "Leave: " + MethodName(instance, methodName));
         }
     }
 

@@ -23,12 +23,12 @@ namespace AdSyncService.Tests
         }
 
         [Theory]
-        [InlineData("Minutes", 15)]
-        [InlineData("Hours", 120)]
-        public void IntervalCountsInItsRate(string rate, int minutes)
+        [InlineData("Minutes", 15, 15)]
+        [InlineData("Hours", 2, 120)]
+        public void IntervalCountsInItsRate(string rate, int interval, int minutes)
         {
             TestSupport.WriteConfig(TestSupport.Config(Queries,
-                "<Interval>" + (rate == "Hours" ? minutes / 60 : minutes) + "</Interval><IntervalRate>" + rate + "</IntervalRate>"));
+                "<Interval>" + interval + "</Interval><IntervalRate>" + rate + "</IntervalRate>"));
             using (var op = new Operators.Operators())
             {
                 Assert.InRange(MinutesToNextSync(op), minutes - 0.1, minutes);

@@ -28,7 +28,6 @@ namespace AdSyncService.Configuration
     /// <summary>
     /// The service settings, read from SyncConfig.xml in the service's data folder.
     /// </summary>
-    [XmlRoot("SyncConfig")]
     public class SyncConfig
     {
         public static readonly string FileName = Path.Combine(
