@@ -37,8 +37,8 @@ namespace AdSyncService
             SetupSi();
             SetupSiTrace();
             // The async method runs synchronously up to its first await, so the licence check and
-            // config reload happen before Start returns. Exceptions from them end up in the task,
-            // not in Start.
+            // config reload happen before Start returns. Exceptions from them are logged in the
+            // task, which then stops the host.
             _serviceTask = StartAsync(hc);
             return true;
         }
@@ -66,17 +66,17 @@ namespace AdSyncService
 
         private async Task StartAsync(HostControl hc)
         {
-            if (!IsLicenseValid())
-            {
-                SiAuto.Main.LogError("ADSync service is not valid");
-                hc.Stop(TopshelfExitCode.AbnormalExit);
-                return;
-            }
-
-            // The config is reloaded on every start, but only once the licence has passed.
-            SyncConfig.Reload();
             try
             {
+                if (!IsLicenseValid())
+                {
+                    SiAuto.Main.LogError("ADSync service is not valid");
+                    hc.Stop(TopshelfExitCode.AbnormalExit);
+                    return;
+                }
+
+                // The config is reloaded on every start, but only once the licence has passed.
+                SyncConfig.Reload();
                 _op = new Operators.Operators();
 
                 // Checks every 500 ms whether a sync is due. The next poll time is set only after
@@ -102,6 +102,7 @@ namespace AdSyncService
             catch (Exception ex)
             {
                 SiAuto.Main.LogException("Service Task Exception", ex);
+                hc.Stop(TopshelfExitCode.AbnormalExit);
             }
 
             // Operators is disposed after every way out of the loop, including cancellation and

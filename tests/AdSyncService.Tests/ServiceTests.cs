@@ -58,9 +58,10 @@ namespace AdSyncService.Tests
         }
 
         [Theory]
-        [InlineData("<ADSync>0</ADSync>")]
-        [InlineData("<ADSync expires=\"2999-01-01\">1</ADSync>")]
-        public void LicenceIsRefused(string entry)
+        [InlineData("<ADSync>0</ADSync>", "ADSync service is not valid")]
+        [InlineData("<ADSync expires=\"2999-01-01\">1</ADSync>", "ADSync service is not valid")]
+        [InlineData("<ADSync expires=\"soon\">1</ADSync>", "Service Task Exception")]
+        public void LicenceIsRefused(string entry, string logged)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(LicenceFile));
             File.WriteAllText(LicenceFile, "<License><Features>" + entry + "</Features></License>");
@@ -73,7 +74,7 @@ namespace AdSyncService.Tests
 
             Assert.Equal(TopshelfExitCode.AbnormalExit, host.ExitCode);
             string log = File.ReadAllText(LogFile);
-            Assert.Contains("ADSync service is not valid", log);
+            Assert.Contains(logged, log);
             Assert.DoesNotContain("License file not found.", log);
         }
 

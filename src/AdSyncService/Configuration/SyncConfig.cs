@@ -121,6 +121,11 @@ namespace AdSyncService.Configuration
         public string Name { get; set; }
 
         public string AdPath { get; set; }
+
+        public override string ToString()
+        {
+            return Name + " = " + AdPath;
+        }
     }
 
     public class Ignore

@@ -139,11 +139,12 @@ namespace AdSyncService.Operators
                     Operator = objDNAAuditTrail.GetDNAOperator(Name);
                 } catch (Exception ex) {
                     // A not-found message is the normal case for a new member and leaves Operator
-                    // null, so the member is added below; any other error marks it Incomplete but
-                    // still falls through to the add branch.
+                    // null, so the member is added below; any other error marks it Incomplete and
+                    // nothing is added or changed.
                     if (!ex.Message.Equals("DNA Operator not found!", StringComparison.OrdinalIgnoreCase)) {
                         Validated = Validation.Incomplete;
                         _session.LogException("Unable to retrieve operator", ex);
+                        return;
                     }
                 }
 

@@ -181,7 +181,7 @@ namespace AdSyncService.Operators
                 // without a matching override is skipped.
                 var orides = Configuration.SyncConfig.Current.Options.OverrideProfiles;
                 if (orides.Any()) {
-                    _session.LogCollection("Override Profiles are being used so the bindings between Profile and AD Groups are not defined in DNAFusion.", profiles);
+                    _session.LogCollection("Override Profiles are being used so the bindings between Profile and AD Groups are not defined in DNAFusion.", orides);
                 }
 
                 DNAAuditTrails objDNAAuditTrail = null;
@@ -422,9 +422,9 @@ namespace AdSyncService.Operators
                             _session.LogBool("return", isMember);
                             return isMember;
                         } catch (Exception ex) {
-                            // A search error counts as not a member, so it leads to purging.
+                            // A search error leaves the operator as it is, as for a member.
                             _session.LogException(ex);
-                            return false;
+                            return true;
                         }
                     }
             } finally {

@@ -91,7 +91,7 @@ namespace Gurock.SmartInspect
             double d = n;
 
             // Example: 1536 gives "1.5 KB" and 1048576 gives "1 MB". Each step divides by 1024.
-            while ((d >= 1024.0) && (i <= 3))
+            while ((d >= 1024.0) && (i < 3))
             {
                 d /= 1024.0;
                 i ++;
