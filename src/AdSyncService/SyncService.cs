@@ -54,7 +54,7 @@ namespace AdSyncService
                 _serviceTask.Wait((int)TimeSpan.FromSeconds(10).TotalMilliseconds);
                 SiAuto.Main.LogMessage("Service shut down.");
             }
-            catch (OperationCanceledException oce)
+            catch (OperationCanceledException)
             {
                 SiAuto.Main.LogMessage("Service shut down.");
             }
@@ -95,7 +95,7 @@ namespace AdSyncService
                     await Task.Delay(500, _tokenSrc.Token);
                 }
             }
-            catch (OperationCanceledException oce)
+            catch (OperationCanceledException)
             {
                 SiAuto.Main.LogMessage("Service Task was cancelled.");
             }
