@@ -33,7 +33,7 @@ namespace AdSyncService.Operators
             _session = new Session(SiAuto.Si, "Operator Sync");
 
             try {
-                string server = Configuration.SyncConfig.Current.Queries.Server == null ? "" : Configuration.SyncConfig.Current.Queries.Server;
+                string server = Configuration.SyncConfig.Current.Queries.Server ?? "";
                 using (DirectoryEntry root = AdUtility.DefaultDirectoryEntry("LDAP://" + server + (server.Length > 0 ? "/" : "") + "RootDSE")) {
                     _session.LogString("defaultNamingContext", root.Properties["defaultNamingContext"].Value.ToString());
                 }
@@ -89,8 +89,7 @@ namespace AdSyncService.Operators
                 // A configuration read failure falls back to syncing once an hour.
                 time = TimeSpan.FromHours(1);
             }
-            _nextPollTime = DateTime.Now;
-            _nextPollTime = _nextPollTime.AddTicks(time.Ticks);
+            _nextPollTime = DateTime.Now.Add(time);
 
             _session.LogDateTime(Level.Debug, "Next Sync Operation", _nextPollTime);
         }
@@ -160,9 +159,8 @@ namespace AdSyncService.Operators
 
         private void LogIncompletes(IEnumerable<Profile> profiles)
         {
-            // Each member is paired with its profile but only the member is kept; its own
-            // ProfileName is logged.
-            foreach (Member member in profiles.SelectMany(a => a.Members, (Profile a, Member b) => new { a, b }).Where(t => t.b.Validated == Validation.Incomplete).Select(t => t.b)) {
+            // Each member logs its own ProfileName.
+            foreach (Member member in profiles.SelectMany(a => a.Members).Where(m => m.Validated == Validation.Incomplete)) {
                 _session.LogMessage("Unable to validate member {0} of profile {1}", member.Name, member.ProfileName);
             }
         }
@@ -373,7 +371,7 @@ namespace AdSyncService.Operators
                             self.Remove();
                             return true;
                         } catch (Exception ex) {
-                            _session.LogException("Unable to remove operator", ex);;
+                            _session.LogException("Unable to remove operator", ex);
                             return false;
                         }
                 }
