@@ -16,7 +16,7 @@ namespace AdSyncService.Tests
     {
         private const string Staff = "CN=Staff,CN=Users,DC=example,DC=test";
         private static readonly string Sample = File.ReadAllText(
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyncConfig.xml"));
+            Path.Combine(Path.GetDirectoryName(typeof(DirectoryTests).Assembly.Location), "SyncConfig.xml"));
 
         private readonly Operators.Operators _op;
 

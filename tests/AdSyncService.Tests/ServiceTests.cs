@@ -40,7 +40,7 @@ namespace AdSyncService.Tests
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
 
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AdSyncService.exe") + "\"")
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location), "AdSyncService.exe") + "\"")
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false
